@@ -430,7 +430,7 @@ namespace Rendering_Window
 
         void FadeAudio()
         {
-            fadeTimer.Stop();
+            //Start leaves a running fade alone, so checks faster than its tick don't keep resetting it
             fadeTimer.Start();
         }
 
