@@ -91,7 +91,7 @@ namespace Rendering_Window
                 accessor.Write(0x00, true);
                 timer = new Timer();
                 timer.Interval = interval;
-                timer.Elapsed += TimerExcetptionHandler;
+                timer.Elapsed += TimerExceptionHandler;
             }
                
         }
@@ -470,7 +470,7 @@ namespace Rendering_Window
             myStream.Close();
         }
 
-        void TimerExcetptionHandler(object sender, EventArgs args)
+        void TimerExceptionHandler(object sender, EventArgs args)
         {
             try
             {
