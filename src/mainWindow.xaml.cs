@@ -130,7 +130,7 @@ namespace Rendering_Window
             if (isHtml == true)
             {
                 WindowStyle = WindowStyle.None;
-                Html_Manager h = new Html_Manager(path, handle, info);
+                new Html_Manager(path, handle, info);
             }
             if (gif != null)
             {
