@@ -384,10 +384,10 @@ namespace Rendering_Window
         }
         void DesktopAudioMode()
         {
-            StringBuilder initialChars = new StringBuilder(256);
+            StringBuilder classNameBuffer = new StringBuilder(256);
             IntPtr foreground = WinApi.GetForegroundWindow();
-            WinApi.GetClassName(foreground, initialChars, 255);
-            string classname = initialChars.ToString();
+            WinApi.GetClassName(foreground, classNameBuffer, 255);
+            string classname = classNameBuffer.ToString();
 
             if (foreground == WinApi.desktopHandle || (classname.Contains("Shell") && classname.Contains("TrayWnd")) || classname == "Windows.UI.Core.CoreWindow" || classname == "NotifyIconOverflowWindow")//Window is Desktop or classname fits task bar
             {
