@@ -167,7 +167,7 @@ namespace Rendering_Window
             {
                 try
                 {
-                    string ffplayPath = (string)JSON.getData(File.ReadAllText(rootFolder + "/Display Data/General.json"))["PathToFFPLAY"];
+                    string ffplayPath = JSON.getData(File.ReadAllText(rootFolder + "/Display Data/General.json"))["PathToFFPLAY"];
                     ffplay = new Process()
                     {
                         StartInfo = new ProcessStartInfo()
